@@ -31,7 +31,7 @@ namespace install
             Assembly appasm = Assembly.GetExecutingAssembly();
             AssemblyName name = appasm.GetName();
             Console.WriteLine("install.exe {0}.{1:D2}", name.Version.Major, name.Version.Minor);
-            string directory = Path.GetDirectoryName(name.CodeBase); //fully qualified path
+            string directory = Path.GetDirectoryName(new Uri(name.CodeBase).LocalPath); //fully qualified path
 
             ArrayList pathList = new ArrayList();
             pathList.Add(directory);
@@ -167,7 +167,7 @@ namespace install
 
 
                  //Setting Launch50 Registry Entry
-                RegistryKey regsubkey = Registry.LocalMachine.OpenSubKey("\\init", true);
+                RegistryKey regsubkey = Registry.LocalMachine.OpenSubKey("init", true);
                 // The boot entry points at the versioned copy. It is written even when the copy
                 // above failed.
                 regsubkey.SetValue("Launch50", nextfilename);

@@ -29,5 +29,27 @@ missing_package_starts_no_installer() {
 }
 check missing_package_starts_no_installer
 
+pkgdir=$(mktemp -d)
+cp bin/install.exe "$pkgdir"
+echo '[assembly: System.Reflection.AssemblyVersion("5.0.1.2")] class Loader { static void Main() {} }' >"$pkgdir/loader.cs"
+
+no_argument_installs_both_and_points_boot_entry_at_loader_copy() {
+  touch "$pkgdir/wr50.cab" "$pkgdir/WR50Loader.cab"
+  mcs -out:/FFSDISK/WR50_LOADER/Peldetix.Loader.WR50.exe "$pkgdir/loader.cs" >/dev/null
+  exe=$pkgdir/install.exe start
+  has "wceload: /noaskdest /delete 0 /noui /noUninstall $pkgdir/wr50.cab" &&
+    has "wceload: /noaskdest /delete 0 /noui /noUninstall $pkgdir/WR50Loader.cab" &&
+    [ -f /FFSDISK/WR50_LOADER/Peldetix.Loader.WR50.5.0.1.2.exe ] &&
+    grep -qzE 'name="Launch50"[^<]*>[^<]*WR50_LOADER/Peldetix\.Loader\.WR50\.5\.0\.1\.2\.exe<' /etc/mono/registry/LocalMachine/init/values.xml
+}
+check no_argument_installs_both_and_points_boot_entry_at_loader_copy
+
+no_argument_without_packages_starts_no_installer() {
+  rm -f "$pkgdir"/*.cab
+  exe=$pkgdir/install.exe start
+  has 'No WR50.cab nor WR50Loader.cab File found !!' && ! has 'wceload:'
+}
+check no_argument_without_packages_starts_no_installer
+
 echo "$passed passed, $failed failed"
 [ "$failed" -eq 0 ]
