@@ -205,6 +205,11 @@ namespace install
             string targetPath;
             foreach (string file in list)
             {
+                // The pattern's trailing ".*" also matches the live file itself, which stays.
+                if (Path.GetExtension(file).Equals(".dll", StringComparison.OrdinalIgnoreCase))
+                {
+                    continue;
+                }
                 // Dropping the last extension gives the live name, e.g. "app.resources.dll.de"
                 // becomes "app.resources.dll" in the same folder.
                 targetPath = Path.Combine(Path.GetDirectoryName(file), Path.GetFileNameWithoutExtension(file));

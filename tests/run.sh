@@ -12,16 +12,18 @@ check() {
   if "$1"; then passed=$((passed + 1)); else failed=$((failed + 1)); printf 'FAIL: %s\n%s\n' "$1" "$out"; fi
 }
 
-one_package_installed_and_resource_made_live() {
+one_package_installed_and_resource_replaces_read_only_live_file() {
   touch /FFSDISK/a.cab
   mkdir /FFSDISK/WR50_Firmware/QVGA
-  touch /FFSDISK/WR50_Firmware/QVGA/app.resources.dll.de
+  echo new >/FFSDISK/WR50_Firmware/QVGA/app.resources.dll.de
+  echo old >/FFSDISK/WR50_Firmware/QVGA/app.resources.dll
+  chmod 444 /FFSDISK/WR50_Firmware/QVGA/app.resources.dll
   start /FFSDISK/a.cab
   has 'Arg:/noaskdest /delete 0 /noui /noUninstall "/FFSDISK/a.cab"' &&
     has 'wceload: /noaskdest /delete 0 /noui /noUninstall /FFSDISK/a.cab' && has 'Installed 0' &&
-    [ -f /FFSDISK/WR50_Firmware/QVGA/app.resources.dll ] && [ ! -e /FFSDISK/WR50_Firmware/QVGA/app.resources.dll.de ]
+    [ "$(ls /FFSDISK/WR50_Firmware/QVGA)" = app.resources.dll ] && [ "$(cat /FFSDISK/WR50_Firmware/QVGA/app.resources.dll)" = new ]
 }
-check one_package_installed_and_resource_made_live
+check one_package_installed_and_resource_replaces_read_only_live_file
 
 missing_package_starts_no_installer() {
   start /FFSDISK/none.cab
@@ -50,6 +52,28 @@ no_argument_without_packages_starts_no_installer() {
   has 'No WR50.cab nor WR50Loader.cab File found !!' && ! has 'wceload:'
 }
 check no_argument_without_packages_starts_no_installer
+
+wait_process_end_installs_deletes_flash_disk_package_and_restarts() {
+  sleep 60 &
+  local pid=$!
+  touch "/FFSDISK/my pkg.cab"
+  mkdir /FFSDISK/WR50_Firmware/VGA
+  touch /FFSDISK/WR50_Firmware/VGA/ui.resources.dll.en
+  start /waitprocessend "$pid" '\FFSDISK\my%20pkg.cab'
+  wait "$pid"
+  [ $? -eq 137 ] && has 'wceload: /noaskdest /delete 0 /noui /noUninstall \FFSDISK\my pkg.cab' &&
+    [ "$(ls /FFSDISK/WR50_Firmware/VGA)" = ui.resources.dll ] && [ ! -e "/FFSDISK/my pkg.cab" ] &&
+    has 'KernelIoControl 0x0101003C'
+}
+check wait_process_end_installs_deletes_flash_disk_package_and_restarts
+
+wait_process_end_keeps_package_outside_flash_disk() {
+  sleep 60 &
+  touch "$pkgdir/b.cab"
+  start /waitprocessend $! "$pkgdir/b.cab"
+  has "wceload: /noaskdest /delete 0 /noui /noUninstall $pkgdir/b.cab" && [ -f "$pkgdir/b.cab" ] && ! has 'delete cab'
+}
+check wait_process_end_keeps_package_outside_flash_disk
 
 echo "$passed passed, $failed failed"
 [ "$failed" -eq 0 ]
