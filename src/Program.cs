@@ -163,17 +163,19 @@ namespace install
                 catch
                 {
                     Console.WriteLine("Could not Copy File " + path);
+                    return;
                 }
 
 
                  //Setting Launch50 Registry Entry
                 RegistryKey regsubkey = Registry.LocalMachine.OpenSubKey("init", true);
-                // The boot entry points at the versioned copy. It is written even when the copy
-                // above failed.
+                // The boot entry points at the versioned copy, so it is written only after the
+                // copy above succeeded.
                 regsubkey.SetValue("Launch50", nextfilename);
                 // Flush commits the value before the short wait, so it outlives a power loss or
                 // reset.
                 regsubkey.Flush();
+                regsubkey.Close();
                 Thread.Sleep(1000);
             }
         }

@@ -46,6 +46,14 @@ no_argument_installs_both_and_points_boot_entry_at_loader_copy() {
 }
 check no_argument_installs_both_and_points_boot_entry_at_loader_copy
 
+no_argument_leaves_boot_entry_unset_when_loader_copy_fails() {
+  mcs -out:/FFSDISK/WR50_LOADER/Peldetix.Loader.WR50.exe "$pkgdir/loader.cs" >/dev/null
+  ln -s /nowhere/loader.exe /FFSDISK/WR50_LOADER/Peldetix.Loader.WR50.5.0.1.2.exe
+  exe=$pkgdir/install.exe start
+  has 'Could not Copy File' && ! grep -qs Launch50 /etc/mono/registry/LocalMachine/init/values.xml
+}
+check no_argument_leaves_boot_entry_unset_when_loader_copy_fails
+
 no_argument_without_packages_starts_no_installer() {
   rm -f "$pkgdir"/*.cab
   exe=$pkgdir/install.exe start
