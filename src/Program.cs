@@ -87,16 +87,16 @@ namespace install
                 {
                     InstallCAB(fileName);
                 }
-                string URNfileName = FindFile(pathList, "WR50Loader.cab");
-                if (URNfileName.Length > 0)
+                string loaderFileName = FindFile(pathList, "WR50Loader.cab");
+                if (loaderFileName.Length > 0)
                 {
-                    InstallCAB(URNfileName);
+                    InstallCAB(loaderFileName);
                     // Only a loader package install leads to the versioned copy and the boot
                     // entry.
                     RenameLoader();
                 }
 
-                if ((fileName.Length + URNfileName.Length) == 0)
+                if ((fileName.Length + loaderFileName.Length) == 0)
                 {
                     Console.WriteLine("No WR50.cab nor WR50Loader.cab File found !!");
                 }
