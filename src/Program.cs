@@ -241,8 +241,7 @@ namespace install
             // Function 15 on the HAL device type; with the shifts below this gives (0x101 << 16) |
             // (15 << 2) = 0x0101003C.
             uint IOCTL_HAL_REBOOT = CTL_CODE(FILE_DEVICE_HAL, 15, METHOD_BUFFERED, FILE_ANY_ACCESS);
-            uint ReturnValue = KernelIoControl(IOCTL_HAL_REBOOT, IntPtr.Zero, 0, IntPtr.Zero, 0, ref nDWbytes);
-            ReturnValue = ReturnValue + 1;
+            KernelIoControl(IOCTL_HAL_REBOOT, IntPtr.Zero, 0, IntPtr.Zero, 0, ref nDWbytes);
         }
     }
 }
